@@ -216,6 +216,77 @@ namespace LanmeLio.DiskHealth
         public long? LoadUnloadCycles { get; set; }
     }
 
+    /// <summary>
+    /// The NVMe SMART / health information log (page 02h). The 128-bit counters are kept as double, which holds
+    /// them to 15 digits.
+    /// </summary>
+    internal sealed class NvmeHealth
+    {
+        public int CriticalWarning { get; set; }
+        /// <summary>Composite temperature in °C; null when the drive does not report it.</summary>
+        public int? TemperatureC { get; set; }
+        public int AvailableSpare { get; set; }
+        public int SpareThreshold { get; set; }
+        public int PercentageUsed { get; set; }
+        /// <summary>In 512-byte units, the same unit DemoData uses.</summary>
+        public double DataUnitsRead { get; set; }
+        public double DataUnitsWritten { get; set; }
+        public double HostReadCommands { get; set; }
+        public double HostWriteCommands { get; set; }
+        public double ControllerBusyMinutes { get; set; }
+        public double PowerCycles { get; set; }
+        public double PowerOnHours { get; set; }
+        public double UnsafeShutdowns { get; set; }
+        public double MediaErrors { get; set; }
+        public double ErrorLogEntries { get; set; }
+        public double WarningTempMinutes { get; set; }
+        public double CriticalTempMinutes { get; set; }
+
+        public double BytesRead { get { return DataUnitsRead * 512; } }
+        public double BytesWritten { get { return DataUnitsWritten * 512; } }
+    }
+
+    /// <summary>One entry of the ATA SMART attribute page.</summary>
+    internal sealed class SmartAttribute
+    {
+        public int Id { get; set; }
+        public int Flags { get; set; }
+        public int Current { get; set; }
+        public int Worst { get; set; }
+        /// <summary>Null until the threshold page was read.</summary>
+        public int? Threshold { get; set; }
+        /// <summary>The 48-bit raw value.</summary>
+        public long Raw { get; set; }
+        /// <summary>The six raw bytes, least significant first.</summary>
+        public byte[] RawBytes { get; set; }
+
+        public long Raw32 { get { return Raw & 0xFFFFFFFFL; } }
+        /// <summary>Flags bit 0: a pre-fail attribute rather than an advisory one.</summary>
+        public bool PreFail { get { return (Flags & 1) != 0; } }
+    }
+
+    /// <summary>The ATA Device Statistics log (04h). Null values were not reported.</summary>
+    internal sealed class AtaStatistics
+    {
+        public long? PowerCycles { get; set; }
+        public long? PowerOnHours { get; set; }
+        public long? SectorsWritten { get; set; }
+        public long? ReallocatedSectors { get; set; }
+        public long? PendingSectors { get; set; }
+        public long? ReportedUncorrectable { get; set; }
+        public int? TemperatureC { get; set; }
+        public int? SpecMaxTemperatureC { get; set; }
+        public int? PercentageUsed { get; set; }
+    }
+
+    /// <summary>The storage driver's temperature report; null values were not reported.</summary>
+    internal sealed class TemperatureInfo
+    {
+        public int? CurrentC { get; set; }
+        public int? WarningC { get; set; }
+        public int? CriticalC { get; set; }
+    }
+
     internal sealed class Volume
     {
         public string Letter { get; set; }

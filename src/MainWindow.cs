@@ -37,7 +37,7 @@ namespace LanmeLio.DiskHealth
         bool demo;
         string testVariant;
 
-        public MainWindow(string[] args) : base(MarkStyle.Disk)
+        public MainWindow(string[] args) : base(MarkGlyph.Disk)
         {
             this.args = args ?? new string[0];
             demo = KitProgram.HasFlag(this.args, "--demo");
