@@ -85,9 +85,7 @@ namespace DiskHealth.Tests
                 // Score and details share a row, 3 + 9 columns.
                 Assert.Equal(new[] { 3, 9 }, new[] { score.Span, details.Span });
                 Assert.Equal(score.Top, details.Top);
-                Item backup = Shown.Get<List<Item>>(s.Of<ItemsCard>()[0], "items")[0];
-                Assert.Equal(Tone.Bad, backup.Tone);
-                Assert.StartsWith("Crucial MX500 500GB is failing.", backup.Detail);
+                Assert.StartsWith("Crucial MX500 500GB is failing.", Shown.Get<string>(s.Of<NoticeCard>().Single(), "text"));
             }
             using (var s = new Shown(1400, "--demo-variant", "vm"))
             {
@@ -124,7 +122,7 @@ namespace DiskHealth.Tests
                 List<Item> items = Shown.Get<List<Item>>(s.Of<ItemsCard>().First(c => c.Title == "What to do"), "items");
                 Assert.Equal(new[] { "Back up your files now", "Plan to replace ST1000LM035-1RK172", "C: is almost full (92%)",
                     "Free up space on C:", "Learn what the numbers mean" }, items.Select(i => i.Title));
-                // 1.08 TB used inside, plus a quarter, needs the 2 TB size.
+                // 1.08 TB used inside needs the 2 TB size.
                 Assert.Contains("an external drive of 2\u00A0TB or more", items[0].Detail);
                 Assert.Equal(ButtonKind.Primary, items[0].ActionKind);
                 Assert.Equal("See SSDs that fit", items[1].ActionText);

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace LanmeLio.Kit
@@ -9,30 +8,10 @@ namespace LanmeLio.Kit
     /// </summary>
     internal static class Native
     {
-        static int systemDpi;
-
-        /// <summary>The vertical scrollbar's width at the given dpi.</summary>
+        /// <summary>The vertical scrollbar's width, reported at 96 dpi, scaled to dpi.</summary>
         public static int ScrollBarWidth(int dpi)
         {
-            // SystemInformation reports the width at the screen's dpi, so it is scaled from that,
-            // not from 96, to avoid scaling twice.
-            int w = SystemInformation.VerticalScrollBarWidth;
-            int from = SystemDpi();
-            return dpi > 0 && dpi != from ? (int)Math.Round(w * (double)dpi / from) : w;
-        }
-
-        static int SystemDpi()
-        {
-            if (systemDpi == 0)
-            {
-                try
-                {
-                    using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) systemDpi = (int)Math.Round(g.DpiX);
-                }
-                catch (Exception) { }
-                if (systemDpi <= 0) systemDpi = 96;
-            }
-            return systemDpi;
+            return (int)Math.Round(SystemInformation.VerticalScrollBarWidth * dpi / 96.0);
         }
     }
 }
