@@ -72,7 +72,6 @@ namespace LanmeLio.DiskHealth
         /// <summary>The disk numbers of the volume's extents, in order; empty when the volume can't be asked.</summary>
         public static int[] VolumeDisks(string letter)
         {
-            if (letter == null || letter.Length != 1 || !char.IsLetter(letter[0])) { return new int[0]; }
             int error;
             using (SafeFileHandle h = Open(@"\\.\" + letter.ToUpperInvariant() + ":", 0, out error))
             {
@@ -327,8 +326,6 @@ namespace LanmeLio.DiskHealth
 
         private static bool Ioctl(SafeFileHandle h, uint code, byte[] inBuf, int inSize, byte[] outBuf, int outSize, out int returned)
         {
-            returned = 0;
-            if (h == null || h.IsInvalid || h.IsClosed) { return false; }
             return DeviceIoControl(h, code, inBuf, inSize, outBuf, outSize, out returned, IntPtr.Zero);
         }
 

@@ -61,16 +61,10 @@ namespace System.Management
             }
         }
 
-        /// <summary>"\\.\root\CIMV2", "root/cimv2" and "root\cimv2" all name the same namespace.</summary>
+        /// <summary>"root/cimv2" and "root\CIMV2" name the same namespace.</summary>
         private static string Normalize(string ns)
         {
-            string s = (ns ?? "").Replace('/', '\\');
-            if (s.StartsWith(@"\\"))
-            {
-                int end = s.IndexOf('\\', 2);
-                s = end < 0 ? "" : s.Substring(end);
-            }
-            return s.Trim('\\').ToLowerInvariant();
+            return (ns ?? "").Replace('/', '\\').Trim('\\').ToLowerInvariant();
         }
 
         private static List<PropertyData> Project(XElement instance, string[] names)

@@ -33,8 +33,6 @@ namespace LanmeLio.Kit
             // Docking takes the last added control first: the header claims the top.
             Controls.Add(content);
             Controls.Add(header);
-            MinimumSize = new Size(T.S(480), T.S(400));
-            InitialSize = new Size(960, 720);
             SystemEvents.UserPreferenceChanged += OnUserPreferenceChanged;
         }
 

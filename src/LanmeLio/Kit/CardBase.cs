@@ -17,7 +17,6 @@ namespace LanmeLio.Kit {
         protected CardBase(Theme t) {
             this.t = t;
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
-            DoubleBuffered = true;
             BackColor = Surface;
         }
 

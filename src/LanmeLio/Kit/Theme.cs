@@ -4,8 +4,8 @@ using System.Drawing;
 namespace LanmeLio.Kit
 {
     /// <summary>
-    /// Fonts and lengths for one DPI. The window builds a new theme when its DPI changes, so
-    /// nothing here ever rescales.
+    /// Fonts and lengths for one DPI. The window builds a new theme when Windows' preferences
+    /// change, so nothing here ever rescales.
     /// </summary>
     internal sealed class Theme
     {
