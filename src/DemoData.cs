@@ -52,8 +52,8 @@ namespace LanmeLio.DiskHealth {
 
         /// <summary>
         /// "one" gives a single drive reporting predicted failure with no thresholds; "vm" gives
-        /// one virtual disk; both leave Demo false, so they show the notices of a real scan; any
-        /// other value, null included, returns the default scan.
+        /// one virtual disk and leaves Demo false; any other value, null included, returns the
+        /// default scan.
         /// </summary>
         public static ScanResult Create(string variant) {
             var r = Create();
@@ -70,7 +70,7 @@ namespace LanmeLio.DiskHealth {
                 // thresholds could not be read.
                 d.ThresholdsRead = false; foreach (var a in d.Attributes) a.Threshold = null;
                 // Reuses the default machine; the default drives and volumes are dropped.
-                var one = new ScanResult { Demo = false, Machine = r.Machine };
+                var one = new ScanResult { Demo = true, Machine = r.Machine };
                 one.Drives.Add(d);
                 AddVolume(one, d, "C", "", 499512242176L, 9500000000L, true);
                 return one;

@@ -79,13 +79,19 @@ namespace DiskHealth.Tests
         {
             using (var s = new Shown(1400, "--demo-variant", "one"))
             {
+                Assert.StartsWith("Demo data · 1 drive · 1 needs attention", s.Subtitle);
+                Assert.StartsWith("Demo data —", Shown.Get<string>(s.Of<NoticeCard>().Single(), "text"));
+                Item first = Shown.Get<List<Item>>(s.Of<ItemsCard>().First(c => c.Title == "What to do"), "items")[0];
+                Assert.Equal(Tone.Bad, first.Tone);
+                Assert.StartsWith("Crucial MX500 500GB is failing.", first.Detail);
                 ScoreCard score = s.Of<ScoreCard>().Single();
                 KeyValueCard details = s.Of<KeyValueCard>().Single();
                 Assert.Equal("Bad", Shown.Get<string>(score, "verdict"));
                 // Score and details share a row, 3 + 9 columns.
                 Assert.Equal(new[] { 3, 9 }, new[] { score.Span, details.Span });
                 Assert.Equal(score.Top, details.Top);
-                Assert.StartsWith("Crucial MX500 500GB is failing.", Shown.Get<string>(s.Of<NoticeCard>().Single(), "text"));
+                // Demo data opens an at-risk drive's SMART table.
+                Assert.True(s.Of<AttributesCard>().Single().Expanded);
             }
             using (var s = new Shown(1400, "--demo-variant", "vm"))
             {
