@@ -306,7 +306,8 @@ static class Health
         int crit = d.IsNvme ? 80 : (d.IsSsd ? 70 : 58);
         // Drive-reported limits replace the defaults only within 40–120 °C for warning and 45–125
         // °C for critical.
-        if (d.Temperature != null && ((d.Temperature.WarningC ?? 0) >= 40 || (d.Temperature.CriticalC ?? 0) >= 45))
+        if (d.Temperature != null && (((d.Temperature.WarningC ?? 0) >= 40 && (d.Temperature.WarningC ?? 0) <= 120)
+            || ((d.Temperature.CriticalC ?? 0) >= 45 && (d.Temperature.CriticalC ?? 0) <= 125)))
         {
             if ((d.Temperature.WarningC ?? 0) >= 40 && (d.Temperature.WarningC ?? 0) <= 120)
                 warn = d.Temperature.WarningC.Value;

@@ -716,9 +716,9 @@ namespace LanmeLio.DiskHealth
                 // "runas" asks Windows to elevate. Declining the prompt throws Win32Exception, so
                 // Close only runs after a successful start and the window otherwise stays open.
                 psi.Verb = "runas";
-                // The original arguments, such as --demo, are passed on so the elevated instance
-                // starts in the same mode.
-                psi.Arguments = string.Join(" ", args.Select(Quote).ToArray());
+                // The original arguments are passed on so the elevated instance starts in the same
+                // mode; --demo only while the demo is still shown, since the user may have switched.
+                psi.Arguments = string.Join(" ", args.Where(a => demo || !string.Equals(a, "--demo", StringComparison.OrdinalIgnoreCase)).Select(Quote).ToArray());
                 using (Process.Start(psi)) { }
                 Close();
             }

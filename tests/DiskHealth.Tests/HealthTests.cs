@@ -118,6 +118,10 @@ namespace DiskHealth.Tests
             Assert.Equal(70, a.TempWarnC);
             Assert.Equal("23% of its rated life used, no errors, but it's running hot (75 °C).", a.Reason);
 
+            // A limit past 120 °C is not the drive's either, so the defaults are not passed off as its own.
+            d.Temperature = new TemperatureInfo { CurrentC = 75, WarningC = 130 };
+            Assert.False(Health.Assess(d).TempLimitsFromDrive);
+
             Drive ssd = new Drive { BusType = 0x0B, MediaType = 4, HealthStatus = 0, Stats = new AtaStatistics { SpecMaxTemperatureC = 70, TemperatureC = 72 } };
             a = Health.Assess(ssd);
             Assert.Equal(65, a.TempWarnC);

@@ -71,6 +71,19 @@ namespace DiskHealth.Tests
                 s.WaitRendered();
                 Assert.False(s.Last.Demo);
                 Assert.Contains(s.Window.Header.Controls.OfType<FlatButton>(), b => b.Text == "Demo");
+
+                // Back to the demo while a slow scan still runs: the scan, finishing last, must not replace it.
+                Shown.Host("<namespace name=\"root\\cimv2\">" + string.Concat(Enumerable.Repeat("<instance class=\"Win32_LogicalDiskToPartition\">" +
+                    Prop("Antecedent", "string", "Disk #0, Partition #0") + "</instance>", 20000)) + "</namespace>");
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Scanner.Scan();
+                int scan = (int)watch.ElapsedMilliseconds;
+                s.Click(s.Window.Header, "Refresh");
+                s.Click(s.Window.Header, "Demo");
+                s.WaitRendered();
+                System.Threading.Thread.Sleep(scan * 3 + 500);
+                Assert.True(s.Last.Demo);
+                Assert.StartsWith("Demo data · 3 drives", s.Subtitle);
             }
         }
 

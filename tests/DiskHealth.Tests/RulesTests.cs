@@ -72,6 +72,8 @@ namespace DiskHealth.Tests
             Assert.Equal("1 TB", Fmt.Bytes(1000204886016L));
             Assert.Equal("40.9 GB", Fmt.Bytes(40910716600L));
             Assert.Equal("1 TB", Fmt.Bytes(999960000000L));
+            // Shown without a decimal from 100 up, 999.6 GB would read "1000 GB".
+            Assert.Equal("1 TB", Fmt.Bytes(999600000000L));
             Assert.Equal("41 °C", Fmt.Celsius(41));
             Assert.Equal("12 days", Fmt.Age(24 * 12));
             Assert.Equal("8 months", Fmt.Age(24 * 243));

@@ -18,6 +18,7 @@ namespace LanmeLio.Kit
         CardBase[] cards = new CardBase[0];
         MessageCard message;
         Size initialSize;
+        int runs;
 
         public AppWindow(MarkGlyph mark)
         {
@@ -194,9 +195,13 @@ namespace LanmeLio.Kit
             return y - gap;
         }
 
-        /// <summary>Runs work on the thread pool and reports back on the UI thread.</summary>
+        /// <summary>
+        /// Runs work on the thread pool and reports back on the UI thread, unless a newer run has started since: the
+        /// older one, finishing last, would replace what the window now shows.
+        /// </summary>
         public void RunAsync<TResult>(Func<TResult> work, Action<TResult> done, Action<Exception> failed)
         {
+            int run = ++runs;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 TResult result = default(TResult);
@@ -205,6 +210,7 @@ namespace LanmeLio.Kit
                 catch (Exception ex) { error = ex; }
                 Post(delegate
                 {
+                    if (run != runs) return;
                     if (error != null) { if (failed != null) failed(error); }
                     else if (done != null) done(result);
                 });

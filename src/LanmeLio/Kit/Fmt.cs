@@ -27,8 +27,8 @@ namespace LanmeLio.Kit
             if (bytes < 1000) return bytes.ToString(C) + " B";
             double v = bytes;
             int unit = 0;
-            // 999.96 GB would round to "1000 GB"; the loop moves it on to "1 TB".
-            while (v >= 999.95 && unit < Units.Length - 1) { v /= 1000; unit++; }
+            // From 100 up no decimal is shown, so 999.5 GB would round to "1000 GB"; the loop moves it on to "1 TB".
+            while (v >= 999.5 && unit < Units.Length - 1) { v /= 1000; unit++; }
             return v.ToString(v >= 100 ? "0" : "0.#", C) + " " + Units[unit];
         }
 
