@@ -30,7 +30,7 @@ namespace LanmeLio.DiskHealth {
         private string showText = "Show all", hideText = "Hide";
 
         public AttributesCard(Theme t) : base(t) {
-            toggle = new FlatButton(t, showText, ButtonKind.Secondary, "\uE70D"); toggle.Compact = true;
+            toggle = new FlatButton(t, showText, ButtonKind.Secondary, MoreGlyphs.ChevronDown); toggle.Compact = true;
             toggle.Click += delegate { SetExpanded(!expanded); }; AddButton(toggle);
         }
 
@@ -58,7 +58,7 @@ namespace LanmeLio.DiskHealth {
         }
 
         private void UpdateToggle() {
-            toggle.Glyph = expanded ? "\uE70E" : "\uE70D";
+            toggle.Glyph = expanded ? MoreGlyphs.ChevronUp : MoreGlyphs.ChevronDown;
             toggle.SetText(expanded ? hideText : showText); LayoutChildren();
         }
 

@@ -481,15 +481,15 @@ static class Health
                 Fmt.Duration(TimeSpan.FromMinutes(hot)),
                 "Total time the drive has run above its warning temperature" +
                 (n.CriticalTempMinutes > 0 ? ", including " + Fmt.Duration(TimeSpan.FromMinutes(n.CriticalTempMinutes)) + " above the critical level."
-                : ". Occasional short spells under heavy load are normal.")) { Glyph = "\uE9CA" });
+                : ". Occasional short spells under heavy load are normal.")) { Glyph = Glyphs.Temperature });
         }
 
         a.Findings.Add(new Finding(Tone.Neutral, "Unsafe shutdowns", N(n.UnsafeShutdowns),
-            "Times the power was cut without a proper shutdown (power failures, holding the power button). Not harmful by itself, but unsaved work can be lost.") { Glyph = "\uE83E" });
+            "Times the power was cut without a proper shutdown (power failures, holding the power button). Not harmful by itself, but unsaved work can be lost.") { Glyph = Glyphs.Plug });
 
         if (n.ErrorLogEntries > 0)
             a.Findings.Add(new Finding(Tone.Neutral, "Error log entries", N(n.ErrorLogEntries),
-                "Commands the drive rejected and logged. Usually harmless — often Windows asking for a feature the drive doesn't have. These are not data errors.") { Glyph = "\uE946" });
+                "Commands the drive rejected and logged. Usually harmless — often Windows asking for a feature the drive doesn't have. These are not data errors.") { Glyph = Glyphs.Info });
     }
 
     static void AtaFindings(Drive d, Assessment a, long? realloc, long? pending, long? offline, long? reported)
@@ -543,7 +543,7 @@ static class Health
             // The text calls the disk old from 26,000 hours, but the tone turns Warn only at
             // 50,000.
             a.Findings.Add(new Finding(ph >= 50000 ? Tone.Warn : Tone.Neutral, "Running time", Fmt.Age(ph),
-                "Hard disks often last 3–5 years of running time. " + (ph >= 26000 ? "This one is getting on — keep a backup handy." : "This one still has plenty of life in it.")) { Glyph = "\uE823" });
+                "Hard disks often last 3–5 years of running time. " + (ph >= 26000 ? "This one is getting on — keep a backup handy." : "This one still has plenty of life in it.")) { Glyph = Glyphs.Clock });
         }
     }
 
@@ -589,7 +589,7 @@ static class Health
             unavail = "The drive or its driver didn't answer the NVMe or SMART health queries. Restarting the app as administrator unlocks more ways to read it.";
         }
 
-        a.Findings.Add(new Finding(Tone.Neutral, "Health data not available", null, unavail) { Glyph = "\uE946" });
+        a.Findings.Add(new Finding(Tone.Neutral, "Health data not available", null, unavail) { Glyph = Glyphs.Info });
         WindowsStatusFinding(d, a);
     }
 

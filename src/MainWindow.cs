@@ -45,8 +45,8 @@ namespace LanmeLio.DiskHealth
             InitialSize = new Size(1240, 860);
             PrivacyText = "Disk Health reads drive health data (SMART and the NVMe health log), drive models and volume sizes on this PC. It never reads serial numbers, file names or personal data, and nothing is uploaded. Shopping and guide links open lanmelio.com in your browser with only the drive type and size and your PC model.";
 
-            AddHeaderButton("Refresh", "\uE72C", ButtonKind.Secondary, "Read the drives again (F5)", Start);
-            demoButton = AddHeaderButton(demo ? "My drives" : "Demo", demo ? "\uEDA2" : "\uE768", ButtonKind.Secondary, "Switch between sample data and your own drives", ToggleDemo);
+            AddHeaderButton("Refresh", Glyphs.Refresh, ButtonKind.Secondary, "Read the drives again (F5)", Start);
+            demoButton = AddHeaderButton(demo ? "My drives" : "Demo", demo ? Glyphs.HardDrive : Glyphs.Play, ButtonKind.Secondary, "Switch between sample data and your own drives", ToggleDemo);
             AddStandardButtons("/apps/disk-health");
 
             notice = new NoticeCard(T);
@@ -70,7 +70,7 @@ namespace LanmeLio.DiskHealth
         void ToggleDemo()
         {
             demo = !demo;
-            demoButton.Glyph = demo ? "\uEDA2" : "\uE768";
+            demoButton.Glyph = demo ? Glyphs.HardDrive : Glyphs.Play;
             Header.Relabel(demoButton, demo ? "My drives" : "Demo");
             Start();
         }
@@ -97,8 +97,8 @@ namespace LanmeLio.DiskHealth
                 {
                     KitProgram.LogError(ex);
                     MessageCard m = ShowMessage(Tone.Bad, "Could not read the drives", ex.Message);
-                    m.AddAction("Try again", ButtonKind.Primary, "\uE72C", Start);
-                    m.AddAction("Show demo", ButtonKind.Secondary, "\uE768", ShowDemo);
+                    m.AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, Start);
+                    m.AddAction("Show demo", ButtonKind.Secondary, Glyphs.Play, ShowDemo);
                     ContentReady();
                 });
         }
@@ -130,8 +130,8 @@ namespace LanmeLio.DiskHealth
                     r.Machine != null && r.Machine.IsVirtualMachine
                         ? "This looks like a virtual machine. Its virtual disks don't report health data — the real drives belong to the host computer."
                         : "Windows didn't list any physical drives. Try again, or open the demo to see what the app shows.");
-                m.AddAction("Show demo", ButtonKind.Primary, "\uE768", ShowDemo);
-                m.AddAction("Try again", ButtonKind.Secondary, "\uE72C", Start);
+                m.AddAction("Show demo", ButtonKind.Primary, Glyphs.Play, ShowDemo);
+                m.AddAction("Try again", ButtonKind.Secondary, Glyphs.Refresh, Start);
                 ContentReady();
                 return;
             }
@@ -613,9 +613,9 @@ namespace LanmeLio.DiskHealth
             else
             {
                 bk = new Item(Tone.Info, "Keep a backup of your files", "Every drive fails one day, often without warning. " + body + spare);
-                bk.Glyph = "\uE74E";
+                bk.Glyph = Glyphs.Save;
             }
-            bk.WithAction("Find a backup drive", "\uE7BF", () => OpenBackupLink(r));
+            bk.WithAction("Find a backup drive", Glyphs.Cart, () => OpenBackupLink(r));
             if (atRisk.Count > 0) bk.ActionKind = ButtonKind.Primary;
             items.Add(bk);
             foreach (int i in atRisk)
@@ -627,14 +627,14 @@ namespace LanmeLio.DiskHealth
                     // Replacement size is the larger of the current capacity and used space plus
                     // 30%.
                     int size = Nice(Math.Max(CapacityGb(d), d.UsedBytes / 1e9 * 1.3), ExternalSizes);
-                    items.Add(new Item(a.Tone, (a.Failing ? "Replace " : "Plan to replace ") + "your external drive", a.Reason + " Copy its files to a new drive and retire this one.").WithAction("Find an external drive", "\uE7BF", () => OpenExternalLink(size, size <= 1000 ? "ssd" : "hdd")));
+                    items.Add(new Item(a.Tone, (a.Failing ? "Replace " : "Plan to replace ") + "your external drive", a.Reason + " Copy its files to a new drive and retire this one.").WithAction("Find an external drive", Glyphs.Cart, () => OpenExternalLink(size, size <= 1000 ? "ssd" : "hdd")));
                 }
                 else
                 {
                     int target = Nice(Math.Max(CapacityGb(d), d.UsedBytes / 1e9 * 1.3), SsdSizes);
                     string text = a.Reason + " " + (a.Failing ? "Copy your files first, then replace it." : "It still works, but keep a fresh backup and replace it in the coming weeks.") +
                         (d.IsHdd ? " A " + Gb(target) + " SSD is also a big speed upgrade." : " A " + Gb(target) + " SSD fits everything on it.");
-                    items.Add(new Item(a.Tone, (a.Failing ? "Replace " : "Plan to replace ") + d.ShortName, text).WithAction("See SSDs that fit", "\uE7BF", () => OpenSsdLink(d, target)));
+                    items.Add(new Item(a.Tone, (a.Failing ? "Replace " : "Plan to replace ") + d.ShortName, text).WithAction("See SSDs that fit", Glyphs.Cart, () => OpenSsdLink(d, target)));
                 }
             }
             foreach (Volume v in r.Volumes.Where(x => x.UsedFraction > 0.9).OrderBy(x => x.IsWindows ? 0 : 1).ThenBy(x => x.Letter))
@@ -651,20 +651,20 @@ namespace LanmeLio.DiskHealth
                     // 60%, whichever is larger.
                     int size = Nice(Math.Max(CapacityGb(d) * 2, v.UsedBytes / 1e9 * 1.6), ExternalSizes);
                     it.Detail += " A " + Gb(size) + " drive gives you room to grow.";
-                    it.WithAction("Find a bigger drive", "\uE7BF", () => OpenExternalLink(size, size <= 1000 ? "ssd" : "hdd"));
+                    it.WithAction("Find a bigger drive", Glyphs.Cart, () => OpenExternalLink(size, size <= 1000 ? "ssd" : "hdd"));
                 }
                 else if (d != null && !atRisk.Contains(r.Drives.IndexOf(d)))
                 {
                     int size = Nice(Math.Max(CapacityGb(d) * 2, d.UsedBytes / 1e9 * 1.6), SsdSizes);
                     it.Detail += " A " + Gb(size) + " SSD gives you room to grow.";
-                    it.WithAction("See bigger SSDs", "\uE7BF", () => OpenSsdLink(d, size));
+                    it.WithAction("See bigger SSDs", Glyphs.Cart, () => OpenSsdLink(d, size));
                 }
                 items.Add(it);
                 if (v.IsWindows)
                 {
                     Item st = new Item(Tone.Info, "Free up space on " + v.Letter + ":", "Storage Sense deletes temporary files and old Windows update files and empties the Recycle Bin — often several GB.");
-                    st.Glyph = "\uE713";
-                    st.WithAction("Open Storage settings", "\uE713", OpenStorageSettings);
+                    st.Glyph = Glyphs.Settings;
+                    st.WithAction("Open Storage settings", Glyphs.Settings, OpenStorageSettings);
                     items.Add(st);
                 }
             }
@@ -675,20 +675,20 @@ namespace LanmeLio.DiskHealth
                 // with 300 GB used gives max(500, 450) = 500, so 500.
                 int size = Nice(Math.Max(CapacityGb(sys) / 2.0, sys.UsedBytes / 1e9 * 1.5), SsdSizes);
                 Item sp = new Item(Tone.Info, "Move Windows to an SSD", "Windows runs from a hard disk. An SSD starts Windows and apps several times faster and has no moving parts to wear out.");
-                sp.Glyph = "\uE945";
-                sp.WithAction("See SSDs that fit", "\uE7BF", () => OpenSsdLink(sys, size));
+                sp.Glyph = Glyphs.Lightning;
+                sp.WithAction("See SSDs that fit", Glyphs.Cart, () => OpenSsdLink(sys, size));
                 items.Add(sp);
             }
             if (!r.Demo && !r.Elevated && r.Drives.Any(LimitedInternal))
             {
                 Item el = new Item(Tone.Info, "Read more health data", "Some drives only share their SMART data with administrators. Restart the app as administrator to try again with full access.");
-                el.Glyph = "\uEA18";
-                el.WithAction("Restart as administrator", "\uEA18", RestartAsAdmin);
+                el.Glyph = Glyphs.Shield;
+                el.WithAction("Restart as administrator", Glyphs.Shield, RestartAsAdmin);
                 items.Add(el);
             }
             Item kn = new Item(Tone.Neutral, "Learn what the numbers mean", "Our plain-language guide to SSD and hard drive health: wear, bad sectors, temperatures and when to replace a drive.");
-            kn.Glyph = "\uE897";
-            kn.WithAction("Read the guide", "\uE774", () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "ssd-health"))));
+            kn.Glyph = Glyphs.Help;
+            kn.WithAction("Read the guide", Glyphs.Globe, () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "ssd-health"))));
             items.Add(kn);
             return items;
         }
