@@ -38,9 +38,9 @@ static class Health
         Thresholds(d, a);
         a.PowerOnHours = PowerOn(d);
         // Sources in order: the NVMe log, device statistics, then attribute 12.
-        a.PowerCycles = d.Nvme != null ? (double?)d.Nvme.PowerCycles
-            : (d.Stats != null && d.Stats.PowerCycles != null ? (double?)d.Stats.PowerCycles.Value
-            : (d.Attr(12) != null ? (double?)d.Attr(12).Raw32 : (double?)null));
+        a.PowerCycles = d.Nvme != null ? d.Nvme.PowerCycles
+            : (d.Stats != null && d.Stats.PowerCycles != null ? d.Stats.PowerCycles.Value
+            : (d.Attr(12) != null ? (double?)d.Attr(12).Raw32 : null));
         // Attribute 174 is read as unsafe shutdowns only on SSDs.
         if (d.Nvme != null) a.UnsafeShutdowns = d.Nvme.UnsafeShutdowns;
         else if (d.IsSsd && d.Attr(174) != null) a.UnsafeShutdowns = d.Attr(174).Raw32;
@@ -74,7 +74,7 @@ static class Health
 
         // The score starts as remaining life. A drive with no wear reading starts at 100, so only
         // the issue caps lower it.
-        double wear = a.WearUsed != null ? 100 - Clamp(a.WearUsed.Value, 0, 100) : 100;
+        double score = a.WearUsed != null ? 100 - Clamp(a.WearUsed.Value, 0, 100) : 100;
 
         // ----- NVMe drives -----
         if (d.Nvme != null)
@@ -112,15 +112,15 @@ static class Health
             // The drive's own "has failed" notes.
             if (d.Attributes != null)
             {
-                foreach (var a2 in d.Attributes)
+                foreach (var sa in d.Attributes)
                 {
                     // A threshold of null or 0 means the attribute has no limit. It counts as
                     // crossed only when Current falls to or below the threshold.
-                    if (a2.Threshold == null || a2.Threshold == 0 || a2.Current > a2.Threshold) continue;
-                    if (a2.PreFail)
-                        issues.Add(new Issue(Tone.Bad, 10, "SMART value \"" + SmartNames.Name(a2.Id) + "\" has crossed the failure limit."));
+                    if (sa.Threshold == null || sa.Threshold == 0 || sa.Current > sa.Threshold) continue;
+                    if (sa.PreFail)
+                        issues.Add(new Issue(Tone.Bad, 10, "SMART value \"" + SmartNames.Name(sa.Id) + "\" has crossed the failure limit."));
                     else
-                        issues.Add(new Issue(Tone.Warn, 55, "SMART value \"" + SmartNames.Name(a2.Id) + "\" has crossed its limit."));
+                        issues.Add(new Issue(Tone.Warn, 55, "SMART value \"" + SmartNames.Name(sa.Id) + "\" has crossed its limit."));
                 }
             }
 
@@ -162,16 +162,16 @@ static class Health
                     Fmt.Plural(reported.Value, "read error", "read errors") + " the drive could not correct."));
 
             // Spin retries are read only on hard disks.
-            long? spinArt = d.IsHdd ? Raw(d, 10) : null; // Spin retry count
-            if (spinArt > 0) issues.Add(new Issue(Tone.Warn, 60, "The motor needed retries to spin up."));
-            long? eccArt = Raw(d, 184);  // End-to-end error
-            if (eccArt > 0) issues.Add(new Issue(Tone.Warn, 60, "The drive found errors in its internal data path."));
+            long? spinRetry = d.IsHdd ? Raw(d, 10) : null; // Spin retry count
+            if (spinRetry > 0) issues.Add(new Issue(Tone.Warn, 60, "The motor needed retries to spin up."));
+            long? endToEnd = Raw(d, 184);  // End-to-end error
+            if (endToEnd > 0) issues.Add(new Issue(Tone.Warn, 60, "The drive found errors in its internal data path."));
 
             if (d.IsSsd)
             {
                 // Missing counters count as 0, so any one non-zero counter raises the issue.
-                long burrAtmp = (Raw(d, 171) ?? 0) + (Raw(d, 172) ?? 0) + (Raw(d, 181) ?? 0) + (Raw(d, 182) ?? 0);
-                if (burrAtmp > 0)
+                long programEraseFails = (Raw(d, 171) ?? 0) + (Raw(d, 172) ?? 0) + (Raw(d, 181) ?? 0) + (Raw(d, 182) ?? 0);
+                if (programEraseFails > 0)
                     issues.Add(new Issue(Tone.Warn, 70, "Some flash blocks failed to program or erase."));
             }
 
@@ -204,30 +204,30 @@ static class Health
         // count above leaves Neutral and uncapped issues out. So an old disk limits the score to
         // 85 but adds no penalty.
         double? lowest = issues.Where(i => i.Cap != null).Select(i => i.Cap).Min();
-        if (lowest != null) wear = Math.Min(wear, lowest.Value);
+        if (lowest != null) score = Math.Min(score, lowest.Value);
         // Each capped problem beyond the first costs 5 more points. For example, caps of 70 and 60
         // give min 60, minus 5, so 55.
-        if (capped.Count > 1) wear -= 5 * (capped.Count - 1);
-        wear = Clamp(Math.Round(wear), 0, 100);
+        if (capped.Count > 1) score -= 5 * (capped.Count - 1);
+        score = Clamp(Math.Round(score), 0, 100);
 
         bool bad = issues.Any(i => i.Severity == Tone.Bad);
         bool warn = issues.Any(i => i.Severity == Tone.Warn);
-        if (bad || wear < 40)
+        if (bad || score < 40)
         {
             // Any Bad issue forces the score to 39 or lower, so the number always sits in the Bad
             // band even when the caps allowed more.
-            a.Verdict = "Bad"; a.Tone = Tone.Bad; wear = Math.Min(wear, 39);
+            a.Verdict = "Bad"; a.Tone = Tone.Bad; score = Math.Min(score, 39);
         }
-        else if (warn || wear < 70)
+        else if (warn || score < 70)
         {
             a.Verdict = "Caution"; a.Tone = Tone.Warn;
         }
         else
         {
-            a.Verdict = wear >= 90 ? "Excellent" : "Good"; a.Tone = Tone.Good;
+            a.Verdict = score >= 90 ? "Excellent" : "Good"; a.Tone = Tone.Good;
         }
         // The score never shows below 5, even for a failing drive.
-        a.Score = Math.Max(5, wear);
+        a.Score = Math.Max(5, score);
 
         // Reason for the verdict.
         var badIssue = issues.FirstOrDefault(i => i.Severity == Tone.Bad && i.Reason != null);

@@ -207,7 +207,7 @@ namespace LanmeLio.DiskHealth
                 // The card may be reused from an earlier scan, so its note is cleared before
                 // filling.
                 fc.TitleNote = null;
-                fc.SetItems(a.Findings.Select<Finding, Item>(x => new Item(x.Tone, x.Title, x.Detail) { Value = x.Value, Glyph = x.Glyph }));
+                fc.SetItems(a.Findings.Select(x => new Item(x.Tone, x.Title, x.Detail) { Value = x.Value, Glyph = x.Glyph }));
                 if (count > 1)
                 {
                     KeyValueCard more = Pool(details, i, () => new KeyValueCard(T, "Details"));
