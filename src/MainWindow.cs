@@ -35,13 +35,13 @@ namespace LanmeLio.DiskHealth
 
         ScanResult last;
         bool demo;
-        string testVariant;
+        string demoVariant;
 
         public MainWindow(string[] args) : base(MarkGlyph.Disk)
         {
             this.args = args ?? new string[0];
             demo = KitProgram.HasFlag(this.args, "--demo");
-            testVariant = KitProgram.Option(this.args, "--demo-variant");
+            demoVariant = KitProgram.Option(this.args, "--demo-variant");
             InitialSize = new Size(1240, 860);
             PrivacyText = "Disk Health reads drive health data (SMART and the NVMe health log), drive models and volume sizes on this PC. It never reads serial numbers, file names or personal data, and nothing is uploaded. Shopping and guide links open lanmelio.com in your browser with only the drive type and size and your PC model.";
 
@@ -89,8 +89,8 @@ namespace LanmeLio.DiskHealth
             // which source this run uses. The variant is consumed once, so Refresh afterwards
             // reads the normal source.
             bool useDemo = demo;
-            string variant = testVariant;
-            testVariant = null;
+            string variant = demoVariant;
+            demoVariant = null;
             RunAsync(() => variant != null ? DemoData.Create(variant) : (useDemo ? DemoData.Create() : Scanner.Scan()),
                 Render,
                 ex =>
@@ -138,14 +138,14 @@ namespace LanmeLio.DiskHealth
 
             // Drives are ordered failing, then at risk, then with health data, then without.
             // OrderBy is stable, so ties keep scan order. Rewriting r.Drives in this order keeps
-            // r.Drives[i] and asses[i] parallel. SetNotice, Recommendations and the loops below
+            // r.Drives[i] and assessments[i] parallel. SetNotice, Recommendations and the loops below
             // all rely on that shared index.
             var pairs = r.Drives.Select(d => new KeyValuePair<Drive, Assessment>(d, Health.Assess(d))).OrderBy(p =>
                 p.Value.Failing ? 0 : p.Value.AtRisk ? 1 : (p.Key.HasHealthData ? 2 : 3)).ToList();
             r.Drives.Clear();
             r.Drives.AddRange(pairs.Select(p => p.Key));
-            List<Assessment> asses = pairs.Select(p => p.Value).ToList();
-            int atRisk = asses.Count(a => a.AtRisk);
+            List<Assessment> assessments = pairs.Select(p => p.Value).ToList();
+            int atRisk = assessments.Count(a => a.AtRisk);
             int count = r.Drives.Count;
             bool anyHealth = r.Drives.Any(d => d.HasHealthData);
 
@@ -156,7 +156,7 @@ namespace LanmeLio.DiskHealth
 
             var cards = new List<CardBase>();
 
-            if (SetNotice(r, asses)) cards.Add(notice);
+            if (SetNotice(r, assessments)) cards.Add(notice);
 
             curScores.Clear();
             curVolumes.Clear();
@@ -168,14 +168,14 @@ namespace LanmeLio.DiskHealth
             for (int i = 0; i < count; i++)
             {
                 ScoreCard sc = Pool(scores, i, () => new ScoreCard(T, "Health"));
-                FillScore(sc, r.Drives[i], asses[i], count == 1);
+                FillScore(sc, r.Drives[i], assessments[i], count == 1);
                 curScores.Add(sc);
                 cards.Add(sc);
 
                 if (count == 1)
                 {
                     KeyValueCard det = Pool(details, 0, () => new KeyValueCard(T, "Details"));
-                    FillDetails(det, r.Drives[0], asses[0], r.Elevated);
+                    FillDetails(det, r.Drives[0], assessments[0], r.Elevated);
                     curSingleKv = det;
                     cards.Add(det);
                 }
@@ -195,13 +195,13 @@ namespace LanmeLio.DiskHealth
             spanMode = -1;
             ApplySpans();
 
-            recs.SetItems(Recommendations(r, asses));
+            recs.SetItems(Recommendations(r, assessments));
             cards.Add(recs);
 
             for (int i = 0; i < count; i++)
             {
                 Drive d = r.Drives[i];
-                Assessment a = asses[i];
+                Assessment a = assessments[i];
 
                 ItemsCard fc = Pool(findings, i, () => new ItemsCard(T, "Health findings"));
                 // The card may be reused from an earlier scan, so its note is cleared before
@@ -224,7 +224,7 @@ namespace LanmeLio.DiskHealth
                     t.Span = 12;
                     // Tables start collapsed, except in demo data for at-risk drives with SMART
                     // attributes.
-                    t.SetExpanded(r.Demo && d.Attributes != null && asses[i].AtRisk);
+                    t.SetExpanded(r.Demo && d.Attributes != null && assessments[i].AtRisk);
                     cards.Add(t);
                 }
             }
@@ -264,21 +264,21 @@ namespace LanmeLio.DiskHealth
             // spanMode to -1 to force spans to be reassigned.
             if (mode == spanMode) return false;
             spanMode = mode;
-            bool wide = mode == 1;
+            bool medium = mode == 1;
             // A single drive pairs its score card with the details card on one row, 3+9 in wide
             // mode or 6+6 in medium.
             if (curScores.Count == 1 && curSingleKv != null)
             {
-                curScores[0].Span = wide ? 6 : 3;
-                curSingleKv.Span = wide ? 6 : 9;
+                curScores[0].Span = medium ? 6 : 3;
+                curSingleKv.Span = medium ? 6 : 9;
             }
             else
             {
                 for (int i = 0; i < curScores.Count; i++)
-                    curScores[i].Span = RowSpan(i, curScores.Count, wide);
+                    curScores[i].Span = RowSpan(i, curScores.Count, medium);
             }
             for (int i = 0; i < curVolumes.Count; i++)
-                curVolumes[i].Span = RowSpan(i, curVolumes.Count, wide);
+                curVolumes[i].Span = RowSpan(i, curVolumes.Count, medium);
             return true;
         }
 
@@ -303,7 +303,7 @@ namespace LanmeLio.DiskHealth
         /// all, then drives that need administrator rights. Returns whether the notice card should
         /// be added.
         /// </summary>
-        bool SetNotice(ScanResult r, List<Assessment> asses)
+        bool SetNotice(ScanResult r, List<Assessment> assessments)
         {
             if (r.Demo)
             {
@@ -312,7 +312,7 @@ namespace LanmeLio.DiskHealth
             }
             // Drives are sorted failing-first, so this finds the first failing drive, and its
             // index also selects it in r.Drives.
-            int failing = asses.FindIndex(a => a.Failing);
+            int failing = assessments.FindIndex(a => a.Failing);
             if (failing >= 0)
             {
                 notice.Set(Tone.Bad, r.Drives[failing].ShortName + " is failing. Back up your files now, before it stops working.",
@@ -580,12 +580,12 @@ namespace LanmeLio.DiskHealth
             Links.Open(this, SiteLinks.Go("external-drive", SiteLinks.P("size", sizeGb.ToString(C), "type", type)));
         }
 
-        List<Item> Recommendations(ScanResult r, List<Assessment> asses)
+        List<Item> Recommendations(ScanResult r, List<Assessment> assessments)
         {
             var items = new List<Item>();
             var atRisk = new List<int>();
-            for (int i = 0; i < r.Drives.Count; i++) if (asses[i].AtRisk) atRisk.Add(i);
-            bool failing = atRisk.Any(i => asses[i].Failing);
+            for (int i = 0; i < r.Drives.Count; i++) if (assessments[i].AtRisk) atRisk.Add(i);
+            bool failing = atRisk.Any(i => assessments[i].Failing);
             long used = InternalUsed(r);
             int backup = BackupSize(r);
             // Offers an existing USB volume as a backup target only if its drive isn't at risk and
@@ -593,9 +593,9 @@ namespace LanmeLio.DiskHealth
             Volume ext = r.Volumes.Where(v =>
             {
                 Drive dk = r.Drives.FirstOrDefault(x => x.Number == v.DiskNumber);
-                // Looking up the assessment through IndexOf depends on r.Drives and asses sharing
+                // Looking up the assessment through IndexOf depends on r.Drives and assessments sharing
                 // order, which Render sets up.
-                return dk != null && dk.IsUsb && !asses[r.Drives.IndexOf(dk)].AtRisk && v.FreeBytes >= used && used > 0;
+                return dk != null && dk.IsUsb && !assessments[r.Drives.IndexOf(dk)].AtRisk && v.FreeBytes >= used && used > 0;
             }).OrderByDescending(v => v.FreeBytes).FirstOrDefault();
             string body = used > 0
                 ? "You have about " + Sz(used) + " on your internal drives — an external drive of " + Gb(backup) + " or more holds a full copy with room to grow."
@@ -608,7 +608,7 @@ namespace LanmeLio.DiskHealth
             if (atRisk.Count > 0)
             {
                 Drive bad = r.Drives[atRisk[0]];
-                bk = new Item(failing ? Tone.Bad : Tone.Warn, "Back up your files now", bad.ShortName + (asses[atRisk[0]].Failing ? " is failing" : " shows warning signs") + ". Copy your documents, photos and other files to another drive today. " + body + spare);
+                bk = new Item(failing ? Tone.Bad : Tone.Warn, "Back up your files now", bad.ShortName + (assessments[atRisk[0]].Failing ? " is failing" : " shows warning signs") + ". Copy your documents, photos and other files to another drive today. " + body + spare);
             }
             else
             {
@@ -621,7 +621,7 @@ namespace LanmeLio.DiskHealth
             foreach (int i in atRisk)
             {
                 Drive d = r.Drives[i];
-                Assessment a = asses[i];
+                Assessment a = assessments[i];
                 if (d.IsUsb)
                 {
                     // Replacement size is the larger of the current capacity and used space plus
